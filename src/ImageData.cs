@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CoefficientViewer.CodecStrategies;
-using CoefficientViewer.NMF;
 using CoefficientViewer.RTF;
 using Huffman_Encoding;
 
@@ -554,7 +553,7 @@ namespace CoefficientViewer
                         // Previous frequencies are reset so each source and target pair is
                         // evaluated independently.
                         Interop.ResetPreviousFrequencies();
-                        await predict(new PredictionMaker().AddSources(source, 0).AddTarget(target).Make(), false, new NormalizationParametersCreator(typeof(NormalizeDivide)));
+                        await predict(new PredictionMaker().AddSources(source, 0).AddTarget(target, 0).Make(), false, new NormalizationParametersCreator(typeof(NormalizeDivide)));
                         var mse = 0.0;
                         var mseLock = new object();
                         // Rows are summed in parallel; each row adds its own partial sum under the

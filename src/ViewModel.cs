@@ -379,8 +379,8 @@ namespace CoefficientViewer
                 // Besides exact target matches, a YCbCr step also replaces a single-step tree that
                 // targets coefficient channel minus 3.
                 var rtfsAndWidthHeight = RTFs.Where(r => r.Predictions.Length == 1 && (r.Predictions[0].Target.Equals(step.Target) || (step.Target.Channel >= 3 && r.Predictions[0].Target.Channel == step.Target.Channel - 3))).ToArray();
-                foreach (var rtf in rtfsAndWidthHeight)
-                    RTFs.Remove(rtf);
+                foreach (var oldRtf in rtfsAndWidthHeight)
+                    RTFs.Remove(oldRtf);
             }
             for (var imageDataIndex = 0; imageDataIndex < ImageData.Count; imageDataIndex++)
             {

@@ -274,7 +274,7 @@ namespace CoefficientViewer.RTF
                 {
 
 
-                    if (treeType == TreeType.Linear)
+                    if (treeType == TreeType.UnaryTree)
                     {
                         LinearParam = a.ToString();
                         var q = br.ReadSingle();

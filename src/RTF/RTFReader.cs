@@ -147,8 +147,8 @@ namespace CoefficientViewer.RTF
                 }
 
                 // Trim the last newline
-                currentNode.LinearParam = currentNode.LinearParam.Substring(0, currentNode.LinearParam.Length - 2);
-                currentNode.QuadraticParam = currentNode.QuadraticParam.Substring(0, currentNode.QuadraticParam.Length - 2);
+                currentNode.LinearParam = currentNode.LinearParam.Substring(0, currentNode.LinearParam.Length - Environment.NewLine.Length);
+                currentNode.QuadraticParam = currentNode.QuadraticParam.Substring(0, currentNode.QuadraticParam.Length - Environment.NewLine.Length);
             }
             return root;
         }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CoefficientViewer
+{
+    public partial class App : Application
+    {
+    }
+}
