@@ -120,11 +120,13 @@ namespace CoefficientViewer
                 }
             }
 
+            // Every node carries the mean of its targets: a node that ReduceMaxTreeDepth turns into
+            // a leaf then predicts it.
+            node.LinearParam = mean.ToString("R", CultureInfo.InvariantCulture);
+            node.QuadraticParam = "1";
             if (bestFeature < 0)
             {
                 node.Feature = RTFFeature.Parse("0 0 0 0 0 0 0 0");
-                node.LinearParam = mean.ToString("R", CultureInfo.InvariantCulture);
-                node.QuadraticParam = "1";
                 return node;
             }
             node.Feature = RTFFeature.Parse("0 " + bestFeature + " 0 0 0 0 0 " + bestThreshold.ToString("R", CultureInfo.InvariantCulture));
