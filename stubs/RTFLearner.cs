@@ -51,18 +51,18 @@ namespace CoefficientViewer
             rtf.UnaryTrees.Add(root);
             var text = RTFWriter.Write(rtf);
 
-            var prediction = new double[0];
             int resultOffset = 0;
             inputOffset = 0;
             for (var s = 0; s < numSeries; s++)
             {
                 var length = widths[s] * heights[s];
-                if (prediction.Length < length)
-                    prediction = new double[length];
-                Predict(text, widths[s], heights[s], input.Skip(inputOffset).Take(length * numFeatures).ToArray(), prediction, numFeatures, false);
+                var seriesInput = new double[length * numFeatures];
+                var prediction = new double[length];
+                Array.Copy(input, inputOffset, seriesInput, 0, seriesInput.Length);
+                Predict(text, widths[s], heights[s], seriesInput, prediction, numFeatures, false);
                 Array.Copy(prediction, 0, results, resultOffset, length);
                 resultOffset += length;
-                inputOffset += length * numFeatures;
+                inputOffset += seriesInput.Length;
             }
             return text;
         }
