@@ -51,18 +51,16 @@ namespace CoefficientViewer
             rtf.UnaryTrees.Add(root);
             var text = RTFWriter.Write(rtf);
 
+            // The tree is read back from its text, as Predict does, so both give the same values.
+            var written = RTFReader.Read(text).UnaryTrees[0];
             int resultOffset = 0;
             inputOffset = 0;
             for (var s = 0; s < numSeries; s++)
             {
                 var length = widths[s] * heights[s];
-                var seriesInput = new double[length * numFeatures];
-                var prediction = new double[length];
-                Array.Copy(input, inputOffset, seriesInput, 0, seriesInput.Length);
-                Predict(text, widths[s], heights[s], seriesInput, prediction, numFeatures, false);
-                Array.Copy(prediction, 0, results, resultOffset, length);
+                Walk(written, input, inputOffset, length, results, resultOffset);
                 resultOffset += length;
-                inputOffset += seriesInput.Length;
+                inputOffset += length * numFeatures;
             }
             return text;
         }
@@ -146,21 +144,27 @@ namespace CoefficientViewer
         /// </summary>
         public static void Predict(string rtf, int width, int height, double[] input, double[] output, int numFeatures, bool trace)
         {
-            var root = RTFReader.Read(rtf).UnaryTrees[0];
-            var length = width * height;
+            Walk(RTFReader.Read(rtf).UnaryTrees[0], input, 0, width * height, output, 0);
+        }
+
+        /// <summary>
+        /// Walks the series of length pixels whose feature planes start at inputOffset.
+        /// </summary>
+        private static void Walk(RTFNode root, double[] input, int inputOffset, int length, double[] output, int outputOffset)
+        {
             var leafValues = new Dictionary<RTFNode, double>();
             for (var n = 0; n < length; n++)
             {
                 var node = root;
                 while (node.Children.Count > 0)
-                    node = input[node.Feature.Channel * length + n] < node.Feature.Threshold ? node.Children[0] : node.Children[1];
+                    node = input[inputOffset + node.Feature.Channel * length + n] < node.Feature.Threshold ? node.Children[0] : node.Children[1];
                 double value;
                 if (!leafValues.TryGetValue(node, out value))
                 {
                     value = double.Parse(node.LinearParam, CultureInfo.InvariantCulture) / double.Parse(node.QuadraticParam, CultureInfo.InvariantCulture);
                     leafValues[node] = value;
                 }
-                output[n] = value;
+                output[outputOffset + n] = value;
             }
         }
     }
