@@ -26,6 +26,7 @@ namespace CoefficientViewer.PredictionStrategies
                     return;
                 }
             }
+            progressManager.Stop();
         }
 
         public string Name

@@ -173,7 +173,7 @@ namespace CoefficientViewer.RTF
             var minVec = FindMinimumLeafVector(onlyOneUnary);
             // minLeaf is subtracted on encode's inverse. Casting to byte keeps only floors in
             // 0..255, so a negative minimum wraps around.
-            byte minInt = (byte)Math.Floor(minVec);
+            byte minInt = (byte)(int)Math.Floor(minVec);
 
             // This byte is the first byte of the tree stream, and DecodeTree reads it back first.
             bw.Write(minInt);
