@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace CoefficientViewer
@@ -118,7 +117,7 @@ namespace CoefficientViewer
                     pixels[i + 1] = c.G;
                     pixels[i + 2] = c.B;
                 }
-            var bmp = BitmapSource.Create(Width, Height, 96, 96, PixelFormats.Rgb24, null, pixels, 3 * Width);
+            var bmp = Conversion.ConvertRGBToBitmap(pixels, Width, Height);
             bmp.Freeze();
             return bmp;
         }

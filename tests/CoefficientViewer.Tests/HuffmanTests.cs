@@ -9,7 +9,7 @@ namespace CoefficientViewer.Tests
 {
     public class HuffmanTests
     {
-        static Huffman<short> ThroughStream(Huffman<short> huffman)
+        internal static Huffman<short> ThroughStream(Huffman<short> huffman)
         {
             var table = new MemoryStream();
             huffman.WriteToStream(table);
@@ -108,10 +108,7 @@ namespace CoefficientViewer.Tests
             if (codec is IHasStreamOrder hasStreamOrder)
                 hasStreamOrder.StreamOrder = StreamOrder.Construct(Blocks, Blocks, StreamComponent.X, StreamComponent.Y, StreamComponent.Channel, StreamComponent.CoefficientZigZag);
             var bits = codec.Encode(coefficients, ycbcr, 14, 14, out var huffman);
-            var table = new MemoryStream();
-            huffman.WriteToStream(table);
-            table.Position = 0;
-            return RLE<short>.Decode(Huffman<short>.FromStream(table).Decode(bits)).ToArray();
+            return RLE<short>.Decode(HuffmanTests.ThroughStream(huffman).Decode(bits)).ToArray();
         }
 
         [Theory]
