@@ -265,9 +265,10 @@ namespace CoefficientViewer.RTF
                 // Undoes the minLeaf shift applied on encode.
                 var a = a2 - leafMin;
                 
+                // Written in the invariant culture, as the encoder parses them back.
                 if (onlyOneUnary)
                 {
-                    LinearParam = a.ToString();
+                    LinearParam = a.ToString(CultureInfo.InvariantCulture);
                     QuadraticParam = "1";
                 }
                 else
@@ -276,17 +277,18 @@ namespace CoefficientViewer.RTF
 
                     if (treeType == TreeType.UnaryTree)
                     {
-                        LinearParam = a.ToString();
+                        LinearParam = a.ToString(CultureInfo.InvariantCulture);
                         var q = br.ReadSingle();
-                        QuadraticParam = q.ToString();
+                        QuadraticParam = q.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        // The non-linear branch reads a fixed 2-value vector and a 2x2 matrix.
+                        // The non-linear branch reads a fixed 2-value vector, one value a line, and
+                        // a 2x2 matrix.
                         var ab = br.ReadSingle();
-                        LinearParam = a + " " + ab.ToString();
-                        QuadraticParam = br.ReadSingle().ToString() + " " + br.ReadSingle().ToString() + Environment.NewLine +
-                                         br.ReadSingle().ToString() + " " + br.ReadSingle().ToString();
+                        LinearParam = a.ToString(CultureInfo.InvariantCulture) + Environment.NewLine + ab.ToString(CultureInfo.InvariantCulture);
+                        QuadraticParam = br.ReadSingle().ToString(CultureInfo.InvariantCulture) + " " + br.ReadSingle().ToString(CultureInfo.InvariantCulture) + Environment.NewLine +
+                                         br.ReadSingle().ToString(CultureInfo.InvariantCulture) + " " + br.ReadSingle().ToString(CultureInfo.InvariantCulture);
                     }
                 }
             }
