@@ -305,8 +305,8 @@ namespace CoefficientViewer
                                     }
                                 }
 
-                                // The first term is long arithmetic, so integer division truncates
-                                // it; e.g. 5000 bytes over 64 * 10 * 10 pixels gives 0, not 0.78.
+                                // normalizationDataSize is a double, so the first term is not
+                                // truncated; e.g. 5000 bytes over 64 * 10 * 10 pixels gives 0.78.
                                 additionalDataPerPixel =
                                 (normalizationDataSize + huffSize) / 64 / BlocksX / BlocksY +       // common basis: normalization data and Huffman table
                                  rtfSizePerPixel;                                                    //addiitional RTF size

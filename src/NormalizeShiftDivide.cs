@@ -25,10 +25,11 @@ namespace CoefficientViewer
 
         public static NormalizeShiftDivide FromMinMax(double min, double max, int pixels)
         {
-            var shift = (byte)Math.Ceiling(-min / 32);
-            // Rounded up so max maps to at most 1. A zero range gives divisor 0, and Normalize
-            // then returns NaN for zero.
-            var divisor = (byte)Math.Ceiling((max + shift * 32) / 64);
+            // A positive minimum needs no shift.
+            var shift = (byte)Math.Max(0, Math.Ceiling(-min / 32));
+            // Rounded up so max maps to at most 1. An all-zero plane gets divisor 1, so it is not
+            // divided by zero.
+            var divisor = (byte)Math.Max(1, Math.Ceiling((max + shift * 32) / 64));
             return new NormalizeShiftDivide() { shift = shift, divisor = divisor };
         }
 

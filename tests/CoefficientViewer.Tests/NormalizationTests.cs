@@ -8,6 +8,8 @@ namespace CoefficientViewer.Tests
     public class NormalizationTests
     {
         static readonly double[] Values = { -300, -0.5, 0, 125.25, 500 };
+        // An all-zero plane, and one whose minimum is positive.
+        static readonly double[][] Planes = { Values, new double[] { 0, 0, 0 }, new double[] { 40, 75.5, 300 } };
 
         [Theory]
         [InlineData(typeof(NormalizeDivide))]
@@ -15,12 +17,15 @@ namespace CoefficientViewer.Tests
         [InlineData(typeof(NormalizeAbsDivide))]
         public void NormalizeStaysWithinOneAndDenormalizeUndoesIt(Type type)
         {
-            var n = new NormalizationParametersCreator(type).Create(Values.Min(), Values.Max(), Values.Length);
+            foreach (var plane in Planes)
+            {
+                var n = new NormalizationParametersCreator(type).Create(plane.Min(), plane.Max(), plane.Length);
 
-            var normalized = Values.Select(n.Normalize).ToArray();
+                var normalized = plane.Select(n.Normalize).ToArray();
 
-            Assert.All(normalized, v => Assert.InRange(v, -1, 1));
-            Assert.Equal(Values, normalized.Select(n.Denormalize), new ToleranceComparer());
+                Assert.All(normalized, v => Assert.InRange(v, -1, 1));
+                Assert.Equal(plane, normalized.Select(n.Denormalize), new ToleranceComparer());
+            }
         }
 
         class NoFromMinMax : INormalizationParameters
