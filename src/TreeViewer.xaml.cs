@@ -39,7 +39,8 @@ namespace CoefficientViewer
             {
                 try
                 {
-                    Dispatcher.BeginInvoke((Action)(() => txtRTFDepth.Text = "Max Depth: " + rtf.CalculateMaxDepth() ));
+                    var depth = rtf.CalculateMaxDepth();
+                    Dispatcher.BeginInvoke((Action)(() => txtRTFDepth.Text = "Max Depth: " + depth));
 
                     var ms = new MemoryStream();
                     // The size shown is the length of the binary encoding. Any exception during

@@ -119,28 +119,38 @@ namespace CoefficientViewer
         /// </summary>
         ConditionalWeakTable<RTFPrediction, RTFInfo> rtfInfos = new ConditionalWeakTable<RTFPrediction, RTFInfo>();
 
+        /// <summary>
+        /// The last totals update; each change waits for the one before it.
+        /// </summary>
+        Task rtfTotalsUpdate = Task.CompletedTask;
+
         private void RTFs_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Parsing and serializing trees can be slow, so the totals are updated off the UI
-            // thread.
-            Task.Run(() =>
+            // thread, one change after another, under the lock that RTF_Changed takes too. The
+            // trees are taken here, on the UI thread, as they stand after this change.
+            var remaining = RTFs.ToArray();
+            rtfTotalsUpdate = rtfTotalsUpdate.ContinueWith(_ =>
             {
-                // Clear raises Reset with no OldItems, so the totals must be zeroed here or the
-                // removed trees would stay counted.
-                if (e.Action == NotifyCollectionChangedAction.Reset)
+                lock (rtfInfos)
                 {
-                    rtfSize = 0;
-                    unreadRTFs = 0;
-                    RTFMaxDepth = 0;
+                    // Clear raises Reset with no OldItems, so the totals must be zeroed here or the
+                    // removed trees would stay counted.
+                    if (e.Action == NotifyCollectionChangedAction.Reset)
+                    {
+                        rtfSize = 0;
+                        unreadRTFs = 0;
+                        RTFMaxDepth = 0;
+                    }
+                    if (e.OldItems != null)
+                        foreach (RTFPrediction rtf in e.OldItems)
+                            RemoveRTF(rtf, remaining);
+                    if (e.NewItems != null)
+                        foreach (RTFPrediction rtf in e.NewItems)
+                            AddRTF(rtf);
+                    UpdateRTFSizeString();
                 }
-                if (e.OldItems != null)
-                    foreach (RTFPrediction rtf in e.OldItems)
-                        RemoveRTF(rtf);
-                if (e.NewItems != null)
-                    foreach (RTFPrediction rtf in e.NewItems)
-                        AddRTF(rtf);
-                UpdateRTFSizeString();
-            });
+            }, TaskScheduler.Default);
         }
 
         /// <summary>
@@ -194,10 +204,11 @@ namespace CoefficientViewer
         }
 
         /// <summary>
-        /// The maximum depth is rescanned only when the removed tree could have held it. The caller
-        /// can force a rescan when the stored depth has already been overwritten.
+        /// The maximum depth is rescanned over the remaining trees only when the removed tree could
+        /// have held it. The caller can force a rescan when the stored depth has already been
+        /// overwritten.
         /// </summary>
-        private void RemoveRTF(RTFPrediction rtf, bool alwaysRecalculateMax = false)
+        private void RemoveRTF(RTFPrediction rtf, IEnumerable<RTFPrediction> remaining, bool alwaysRecalculateMax = false)
         {
             rtf.RTFChanged -= RTF_Changed;
             RTFInfo info;
@@ -211,8 +222,8 @@ namespace CoefficientViewer
                     var max = 0;
                     RTFInfo rtfInfo;
                     // When called from the collection handler, the removed item is no longer in
-                    // RTFs, so the rescan leaves its depth out.
-                    foreach (var r in RTFs)
+                    // the remaining trees, so the rescan leaves its depth out.
+                    foreach (var r in remaining)
                         if (rtfInfos.TryGetValue(r, out rtfInfo))
                             max = Math.Max(max, rtfInfo.Depth);
                     RTFMaxDepth = max;
@@ -236,23 +247,26 @@ namespace CoefficientViewer
                 newTree = RTFReader.Read(newValue);
             }
             catch (Exception) { }
-            if (rtfInfos.TryGetValue(sender, out info))
+            lock (rtfInfos)
             {
-                // This is captured before the depth is overwritten. A tree that held the maximum
-                // may now be shallower, so the maximum must be rescanned.
-                var alwaysRecalculateMax = info.Depth == RTFMaxDepth;
-                if (newTree != null)
-                    info.Depth = newTree.CalculateMaxDepth();
-                RemoveRTF(sender, alwaysRecalculateMax);
-                AddRTF(sender, newTree);
-                UpdateRTFSizeString();
-                try
+                if (rtfInfos.TryGetValue(sender, out info))
                 {
-                    Predict(sender);
-                }
-                catch (Exception ex)
-                {
-                    Trace.WriteLine("Predict() failed: " + ex.ToString());
+                    // This is captured before the depth is overwritten. A tree that held the maximum
+                    // may now be shallower, so the maximum must be rescanned.
+                    var alwaysRecalculateMax = info.Depth == RTFMaxDepth;
+                    if (newTree != null)
+                        info.Depth = newTree.CalculateMaxDepth();
+                    RemoveRTF(sender, RTFs, alwaysRecalculateMax);
+                    AddRTF(sender, newTree);
+                    UpdateRTFSizeString();
+                    try
+                    {
+                        Predict(sender);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine("Predict() failed: " + ex.ToString());
+                    }
                 }
             }
         }
@@ -406,6 +420,10 @@ namespace CoefficientViewer
                     // entries than there are image and step pairs.
                     if (n is NormalizeDivide ndiv)
                         denormalizateFactors.Add(ndiv.DenormalizationFactor);
+                    // Each pixel gets exactly one output value, even when no step has a source.
+                    for (var y = 0; y < imageHeight; y++)
+                        for (var x = 0; x < imageWidth; x++)
+                            output[outputIndex++] = n.Normalize(target.Original[x, y]);
                     for (var i = 0; i < maxSources; i++)
                     {
                         var source = i < step.Sources.Length ? (step.Sources[i].Channel >= 3 ? imageData.Model.YCbCr[step.Sources[i].Channel - 3] : imageData.Model.Coefficients[step.Sources[i].Channel, step.Sources[i].Coeff]) : null;
@@ -425,11 +443,6 @@ namespace CoefficientViewer
                                 }
                                 else
                                     inputIndex++;
-                                // The target is written only during the first source pass, so each
-                                // pixel gets exactly one output value. This stays true even when a
-                                // step has no sources.
-                                if (i == 0)
-                                    output[outputIndex++] = n.Normalize(target.Original[x, y]);
                             }
                     }
                     for (var y = 0; y < imageHeight; y++)
