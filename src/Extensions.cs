@@ -16,27 +16,27 @@ namespace CoefficientViewer
 
     public static void WriteToBinaryStream(this IEnumerable<bool> bits, BinaryWriter bw)
     {
-      byte b1 = 0;
-      byte num = 1;
-      foreach (bool flag in bits)
+      byte current = 0;
+      byte mask = 1;
+      foreach (bool bit in bits)
       {
-        if (flag)
-          b1 |= num;
-        num <<= 1;
+        if (bit)
+          current |= mask;
+        mask <<= 1;
         // The mask wraps to zero after the eighth shift, so each full byte is written and the mask
         // restarts at bit 0.
-        if (num == (byte) 0)
+        if (mask == 0)
         {
-          bw.Write(b1);
-          b1 = (byte) 0;
-          num = (byte) 1;
+          bw.Write(current);
+          current = 0;
+          mask = 1;
         }
       }
       // A non-1 mask means a partial byte is pending; its unused high bits stay zero. Ten flags
       // give two bytes.
-      if ((int) num <= 1)
+      if (mask <= 1)
         return;
-      bw.Write(b1);
+      bw.Write(current);
     }
 
     public static IEnumerable<bool> ToEnumerable(this BitArray ba)
@@ -52,19 +52,19 @@ namespace CoefficientViewer
 
     public static void ReadFromBinaryStream(this BitArray ba, BinaryReader br)
     {
-      byte num1 = 0;
-      byte num2 = 1;
+      byte current = 0;
+      byte mask = 1;
       for (int index = 0; index < ba.Length; ++index)
       {
         // Reads one byte per eight flags, least significant bit first, matching the writer; the
         // reader must know the flag count.
         if (index % 8 == 0)
         {
-          num1 = br.ReadByte();
-          num2 = (byte) 1;
+          current = br.ReadByte();
+          mask = 1;
         }
-        ba[index] = ((int) num1 & (int) num2) > 0;
-        num2 <<= 1;
+        ba[index] = (current & mask) > 0;
+        mask <<= 1;
       }
     }
   }

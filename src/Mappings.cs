@@ -8,8 +8,6 @@ namespace CoefficientViewer
     /// </summary>
     public static class Mappings
     {
-        private static MappingDelegate di, dj, dk, dl, dm;
-
         /// <summary>
         /// Saturates to 0..255 before the byte cast, so out-of-range channel values stick at black
         /// or full intensity.
