@@ -33,8 +33,7 @@ namespace CoefficientViewer
         {
             // Hash is Coeff plus Channel, so pairs like (1,2) and (2,1) collide, which only costs
             // lookup speed, not correctness.
-            var h = Coeff;
-            return h.GetHashCode() + Channel.GetHashCode();
+            return Coeff.GetHashCode() + Channel.GetHashCode();
         }
     }
 }

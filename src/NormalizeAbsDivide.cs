@@ -53,8 +53,8 @@ namespace CoefficientViewer
         public static NormalizeAbsDivide FromMinMax(double min, double max, int pixels)
         {
             var abs = Math.Max(Math.Abs(min), Math.Abs(max));
-            var divi = (byte)Math.Max(1, Math.Ceiling(abs / 64));
-            return new NormalizeAbsDivide(pixels) { divisor = divi };
+            var divisor = (byte)Math.Max(1, Math.Ceiling(abs / 64));
+            return new NormalizeAbsDivide(pixels) { divisor = divisor };
         }
 
         public void ToStream(BinaryWriter bw)

@@ -37,8 +37,8 @@ namespace CoefficientViewer
             // Steps of 64, rounded up so the largest magnitude maps to at most 1; e.g. 1000 gives
             // ceil(15.6) = 16. Magnitudes up to 1024 need at most 16. An all-zero plane gets 1, so
             // it is not divided by zero.
-            var divi = (byte)Math.Max(1, Math.Ceiling(abs / 64));
-            return new NormalizeDivide() { divisor = divi };
+            var divisor = (byte)Math.Max(1, Math.Ceiling(abs / 64));
+            return new NormalizeDivide() { divisor = divisor };
         }
 
         public double AdditionalBytesPerImage

@@ -10,46 +10,11 @@ namespace CoefficientViewer
     {
         public PredictionStep[] Predictions { get; set; }
 
-        private ChangeEventHandler<RTFPrediction, string> rtfChanged;
         /// <summary>
         /// Raised when the RTF serialization of this instance has been changed.
         /// The arguments are the previous and the new value.
         /// </summary>
-        public event ChangeEventHandler<RTFPrediction, string> RTFChanged
-        {
-            add
-            {
-                // The add and remove loops swap the delegate in without a lock: if another thread
-                // changed the field between read and swap, CompareExchange returns the newer value
-                // and the loop retries.
-                ChangeEventHandler<RTFPrediction, string> original;
-                ChangeEventHandler<RTFPrediction, string> compared;
-
-                original = rtfChanged;
-
-                do
-                {
-                    compared = original;
-                    original = System.Threading.Interlocked.CompareExchange(ref rtfChanged, compared + value, compared);
-                }
-                while (original != compared);
-            }
-
-            remove
-            {
-                ChangeEventHandler<RTFPrediction, string> original;
-                ChangeEventHandler<RTFPrediction, string> compared;
-
-                original = rtfChanged;
-
-                do
-                {
-                    compared = original;
-                    original = System.Threading.Interlocked.CompareExchange(ref rtfChanged, compared - value, compared);
-                }
-                while (original != compared);
-            }
-        }
+        public event ChangeEventHandler<RTFPrediction, string> RTFChanged;
 
         private string rtfSerialization;
         public string RTFSerialization
@@ -64,12 +29,12 @@ namespace CoefficientViewer
                 // changes.
                 if (value != rtfSerialization)
                 {
-                    var oldRTFNode = rtfSerialization;
+                    var oldSerialization = rtfSerialization;
                     rtfSerialization = value;
                     // The field is read twice, so a handler removed between check and call on
                     // another thread could still leave a null reference here.
-                    if (rtfChanged != null)
-                        rtfChanged(this, oldRTFNode, value);
+                    if (RTFChanged != null)
+                        RTFChanged(this, oldSerialization, value);
                 }
             }
         }
