@@ -27,13 +27,11 @@ namespace CoefficientViewer.RTF
         }
         public IEnumerable<RTFNode> TraverseDepthFirst()
         {
-            RTFNode node = this;
-            yield return node;
-            foreach (RTFNode child in node.Children)
+            yield return this;
+            foreach (RTFNode child in Children)
             {
-                foreach (RTFNode cur in child.TraverseDepthFirst())
+                foreach (RTFNode node in child.TraverseDepthFirst())
                 {
-                    node = cur;
                     yield return node;
                 }
             }
@@ -46,8 +44,6 @@ namespace CoefficientViewer.RTF
         /// </summary>
         private void EncodeNode(BinaryWriter bw, bool onlyOneUnary, byte minLeaf)
         {
-            int b1;
-            int b2;
             if (Children.Count > 0)
             {
                 byte b = 0;
@@ -65,7 +61,7 @@ namespace CoefficientViewer.RTF
                 b |= (byte)((Feature.OffX1 + 15) >> 3);
 
 
-                b1 = 0;
+                byte b1 = 0;
 
                 // Fill the left over three offset bits
                 b1 |= (byte)((Feature.OffX1 + 15) << 5);
@@ -74,7 +70,7 @@ namespace CoefficientViewer.RTF
                 b1 |= (byte)(Feature.OffY1 + 15);
 
 
-                b2 = 0;
+                byte b2 = 0;
                 
                 // Four bits for the x1 offset
                 b2 |= (byte)(Feature.OffX2 + 7);
@@ -87,10 +83,10 @@ namespace CoefficientViewer.RTF
                 // X and Y features carry no offsets; the decoder skips these bytes for those types
                 // too, so the two sides must agree.
                 if (Feature.Type == PairwiseType || Feature.Type == UnaryType)
-                    bw.Write((byte)b1);
+                    bw.Write(b1);
 
                 if (Feature.Type == PairwiseType)
-                    bw.Write((byte)b2);
+                    bw.Write(b2);
 
                 bw.Write((float)Feature.Threshold);
             }
@@ -261,14 +257,13 @@ namespace CoefficientViewer.RTF
                 ms.Seek(0, SeekOrigin.Begin);
                 BinaryReader bbr = new BinaryReader(ms);
                 
-                var a2 = bbr.ReadSingle();
                 // Undoes the minLeaf shift applied on encode.
-                var a = a2 - leafMin;
+                var first = bbr.ReadSingle() - leafMin;
                 
                 // Written in the invariant culture, as the encoder parses them back.
                 if (onlyOneUnary)
                 {
-                    LinearParam = a.ToString(CultureInfo.InvariantCulture);
+                    LinearParam = first.ToString(CultureInfo.InvariantCulture);
                     QuadraticParam = "1";
                 }
                 else
@@ -277,7 +272,7 @@ namespace CoefficientViewer.RTF
 
                     if (treeType == TreeType.UnaryTree)
                     {
-                        LinearParam = a.ToString(CultureInfo.InvariantCulture);
+                        LinearParam = first.ToString(CultureInfo.InvariantCulture);
                         var q = br.ReadSingle();
                         QuadraticParam = q.ToString(CultureInfo.InvariantCulture);
                     }
@@ -285,8 +280,8 @@ namespace CoefficientViewer.RTF
                     {
                         // The non-linear branch reads a fixed 2-value vector, one value a line, and
                         // a 2x2 matrix.
-                        var ab = br.ReadSingle();
-                        LinearParam = a.ToString(CultureInfo.InvariantCulture) + Environment.NewLine + ab.ToString(CultureInfo.InvariantCulture);
+                        var second = br.ReadSingle();
+                        LinearParam = first.ToString(CultureInfo.InvariantCulture) + Environment.NewLine + second.ToString(CultureInfo.InvariantCulture);
                         QuadraticParam = br.ReadSingle().ToString(CultureInfo.InvariantCulture) + " " + br.ReadSingle().ToString(CultureInfo.InvariantCulture) + Environment.NewLine +
                                          br.ReadSingle().ToString(CultureInfo.InvariantCulture) + " " + br.ReadSingle().ToString(CultureInfo.InvariantCulture);
                     }

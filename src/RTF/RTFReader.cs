@@ -18,17 +18,17 @@ namespace CoefficientViewer.RTF
             // Read the m_numberofcombinations.
             string line = stream.ReadLine();
             
-            var num = int.Parse(line);
+            var numberOfCombinations = int.Parse(line);
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < numberOfCombinations; i++)
                 stream.ReadLine();
 
             // Now the m_gamma combinations
             line = stream.ReadLine();
-            var num2 = int.Parse(line);
+            var numberOfGammaCombinations = int.Parse(line);
 
             // The same procedure as above
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < numberOfGammaCombinations; i++)
                 stream.ReadLine();
 
             var rt = new RegressionTreeField();
@@ -39,7 +39,7 @@ namespace CoefficientViewer.RTF
             rt.PairwiseTrees.AddRange(ReadTrees(stream));
 
             // Discard the additional features
-            var extra = ReadTrees(stream);
+            ReadTrees(stream);
 
             return rt;
         }
@@ -61,7 +61,7 @@ namespace CoefficientViewer.RTF
                 var node = ReadTree(stream);
                 stream.ReadLine();
 
-                numbersLine = stream.ReadLine();
+                stream.ReadLine();
                 
                 yield return node;
             }

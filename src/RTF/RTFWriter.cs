@@ -65,9 +65,9 @@ namespace CoefficientViewer.RTF
                         case 3: offsets += "1 1"; break;
                     }
                 }
-                // Calls the single-tree overload. A null offsets value means no offset lines are
+                // Writes the single tree. A null offsets value means no offset lines are
                 // written.
-                WriteTrees(trees[i], sb, offsets);
+                WriteTree(trees[i], sb, offsets);
                 sb.AppendLine(); // empty line, output stream ends
                 sb.AppendLine("-1"); // end module
             }
@@ -79,7 +79,7 @@ namespace CoefficientViewer.RTF
         /// <param name="sb">The target to where to write.</param>
         /// <param name="offsets">A string representing the offset of this tree. Only needed in
         /// pairwise trees, should be <c>null</c> on unary trees.</param>
-        private static void WriteTrees(RTFNode tree, StringBuilder sb, string offsets) {
+        private static void WriteTree(RTFNode tree, StringBuilder sb, string offsets) {
             // write rtf header not really useful
             sb.AppendLine((0.001).ToString(CultureInfo.InvariantCulture) + " " + (1000).ToString(CultureInfo.InvariantCulture));
             sb.AppendLine("0 0");
@@ -93,22 +93,22 @@ namespace CoefficientViewer.RTF
             queue.Enqueue(tree);
 
             while (queue.Count > 0) {
-                var rs = queue.Dequeue();
+                var node = queue.Dequeue();
 
-                sb.AppendLine(rs.Children.Count.ToString()); // number of children
+                sb.AppendLine(node.Children.Count.ToString()); // number of children
 
-                foreach (var childNode in rs.Children)
+                foreach (var childNode in node.Children)
                     queue.Enqueue(childNode);
 
                 sb.AppendLine();
 
                 // This is written for leaves as well, so every node needs a non-null Feature, and
                 // the stored serialization is copied as it is.
-                sb.AppendLine(rs.Feature.StringSerialization);
+                sb.AppendLine(node.Feature.StringSerialization);
 
                 sb.AppendLine();
-                sb.AppendLine(rs.LinearParam);
-                sb.AppendLine(rs.QuadraticParam);
+                sb.AppendLine(node.LinearParam);
+                sb.AppendLine(node.QuadraticParam);
                 sb.AppendLine();
             }
         }
