@@ -102,8 +102,6 @@ namespace CoefficientViewer
             {
                 for (var coeff = 0; coeff < 64; coeff++)
                 {
-                    // Entry img is the same object as Coefficients[channel, coeff] used for the
-                    // write below.
                     var img = Coefficients[channel, coeff];
 
                     for (var by = 0; by < BlocksY; by++)
@@ -113,7 +111,7 @@ namespace CoefficientViewer
                             // We store coefficients in order 64 coefficients for block (0, 0), then 64 coefficients for block (1, 0), etc. 
                             var index = coeff + 64 * (bx + BlocksX * by);
 
-                            Coefficients[channel, coeff].Original[bx, by] = dctResults[channel][index];
+                            img.Original[bx, by] = dctResults[channel][index];
                         }
                     }
                     img.RecalculateMinMax();
@@ -276,17 +274,17 @@ namespace CoefficientViewer
                                     codec.UseDifferenceFor(ci.Channel, ci.Coeff);
                                 }
 
-                                if (codec is IHasStreamOrder hASO)
+                                if (codec is IHasStreamOrder orderedCodec)
                                 {
                                     // Streams coefficients ordered by block X, block Y, channel,
                                     // then zigzag coefficient order.
-                                    hASO.StreamOrder = StreamOrder.Construct(BlocksX, BlocksY, StreamComponent.X, StreamComponent.Y, StreamComponent.Channel, StreamComponent.CoefficientZigZag);
+                                    orderedCodec.StreamOrder = StreamOrder.Construct(BlocksX, BlocksY, StreamComponent.X, StreamComponent.Y, StreamComponent.Channel, StreamComponent.CoefficientZigZag);
                                 }
 
                                 var bits = codec.Encode(Coefficients, YCbCr, (byte)bitDepthDiff, (byte)bitDepthNonDiff, out huffman);
                                 // The encoded size is divided by the pixel count (blocks * 64) to
                                 // give bytes per pixel.
-                                hufBytesPerPixel = CoefficientViewer.CodecStrategies.EncodingInformation.HuffEncodedSize / BlocksX / BlocksY / 64d;
+                                hufBytesPerPixel = EncodingInformation.HuffEncodedSize / BlocksX / BlocksY / 64d;
 
                                 var huffSize = 0L;
                                 if (huffman != null)
@@ -321,9 +319,9 @@ namespace CoefficientViewer
 
                             double mse;
                             double psnr;
-                            double maxError;
+                            double absoluteDifference;
 
-                            Utils.CalcPSNR(Original, bmp, out mse, out psnr, out maxError);
+                            Utils.CalcPSNR(Original, bmp, out mse, out psnr, out absoluteDifference);
                             var rmse = Math.Sqrt(mse);
 
                             file.WriteLine($"{hufBytesPerPixel};{hufBytesPerPixel + additionalDataPerPixel};{psnr};{rmse}");
@@ -392,7 +390,7 @@ namespace CoefficientViewer
                         
                         var encodedImage = Conversion.LoadBitmap(stream);
                         
-                        Utils.CalcPSNR(Original, encodedImage, out var mse, out var psnr, out var maxError);
+                        Utils.CalcPSNR(Original, encodedImage, out var mse, out var psnr, out var absoluteDifference);
                         var rmse = Math.Sqrt(mse);
 
                         file.WriteLine(stream.Length / (double) BlocksX / BlocksY / 64 + ";" + psnr + ";" + rmse);
@@ -533,8 +531,6 @@ namespace CoefficientViewer
             using (var file = new StreamWriter(path))
             {
                 var countPerCoeff = BlocksX * BlocksY;
-
-                var n = countPerCoeff;
                 file.Write(";");
                 for (var coeff = 0; coeff < 64; coeff++)
                 {
@@ -557,24 +553,24 @@ namespace CoefficientViewer
                         var mse = 0.0;
                         var mseLock = new object();
                         // Rows are summed in parallel; each row adds its own partial sum under the
-                        // lock, so the total equals the sum of squared differences over n.
+                        // lock, so the total is the sum of squared differences over the block count.
                         Parallel.For(0, BlocksY, y =>
                         {
-                            var list = 0.0;
+                            var rowSum = 0.0;
                             for (var x = 0; x < BlocksX; x++)
                             {
                                 var diff = Coefficients[0, target].Differences[x, y];
-                                list += diff * diff;
+                                rowSum += diff * diff;
                             }
                             lock (mseLock)
-                                mse += list / n;
+                                mse += rowSum / countPerCoeff;
                         });
                         var max = Coefficients[0, target].Max;
                         var min = Coefficients[0, target].Min;
-                        var e = max - min;
+                        var range = max - min;
                         // PSNR uses the target coefficient's value range as the peak; if every
                         // difference is zero, mse is 0 and the result is infinity.
-                        var psnr = 10 * Math.Log10(e * e / mse);
+                        var psnr = 10 * Math.Log10(range * range / mse);
 
                         file.Write(psnr.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         file.Write(";");

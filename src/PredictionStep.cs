@@ -20,10 +20,10 @@ namespace CoefficientViewer
         public void WriteToStream(BinaryWriter bw)
         {
             bw.Write(Sources.Length);
-            foreach (var sIm in Sources)
+            foreach (var source in Sources)
             {
-                bw.Write(sIm.Coeff);
-                bw.Write(sIm.Channel);
+                bw.Write(source.Coeff);
+                bw.Write(source.Channel);
             }
             bw.Write(Target.Coeff);
             bw.Write(Target.Channel);

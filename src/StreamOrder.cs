@@ -46,8 +46,7 @@ namespace CoefficientViewer
             if(components.Length - offset <= 0)
                 return (x, y, channel, c) => 0;
             
-            var com = components[offset];
-            switch (com)
+            switch (components[offset])
             {
                 case StreamComponent.X:
                     // The inner function is rebuilt on every call rather than cached.

@@ -387,13 +387,13 @@ namespace CoefficientViewer
             var outputIndex = 0;
             var widths = new List<int>();
             var heights = new List<int>();
-            var denormalizateFactors = new List<double>();
+            var denormalizationFactors = new List<double>();
             foreach (var step in steps)
             {
                 // Besides exact target matches, a YCbCr step also replaces a single-step tree that
                 // targets coefficient channel minus 3.
-                var rtfsAndWidthHeight = RTFs.Where(r => r.Predictions.Length == 1 && (r.Predictions[0].Target.Equals(step.Target) || (step.Target.Channel >= 3 && r.Predictions[0].Target.Channel == step.Target.Channel - 3))).ToArray();
-                foreach (var oldRtf in rtfsAndWidthHeight)
+                var oldRtfs = RTFs.Where(r => r.Predictions.Length == 1 && (r.Predictions[0].Target.Equals(step.Target) || (step.Target.Channel >= 3 && r.Predictions[0].Target.Channel == step.Target.Channel - 3))).ToArray();
+                foreach (var oldRtf in oldRtfs)
                     RTFs.Remove(oldRtf);
             }
             for (var imageDataIndex = 0; imageDataIndex < ImageData.Count; imageDataIndex++)
@@ -419,7 +419,7 @@ namespace CoefficientViewer
                     // Only divide-type normalizations supply a factor, so this list can have fewer
                     // entries than there are image and step pairs.
                     if (n is NormalizeDivide ndiv)
-                        denormalizateFactors.Add(ndiv.DenormalizationFactor);
+                        denormalizationFactors.Add(ndiv.DenormalizationFactor);
                     // Each pixel gets exactly one output value, even when no step has a source.
                     for (var y = 0; y < imageHeight; y++)
                         for (var x = 0; x < imageWidth; x++)
@@ -456,7 +456,7 @@ namespace CoefficientViewer
             // At the default depth of 8 this is 2^6 = 64. Each factor passed on is 64 divided by
             // that plane's denormalization factor.
             var qfDiff = Math.Pow(2, 14 - EntropyLossBitDepth);
-            Interop.SetQuantizationFactors(denormalizateFactors.Select(f => qfDiff / f).ToArray());
+            Interop.SetQuantizationFactors(denormalizationFactors.Select(f => qfDiff / f).ToArray());
             var results = new double[size * steps.Length];
             // The series count is steps times images, one series for each width and height entry,
             // in image-major order.
