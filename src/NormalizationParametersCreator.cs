@@ -8,27 +8,27 @@ namespace CoefficientViewer
     /// </summary>
     public class NormalizationParametersCreator
     {
-        private Type t;
-        private MethodInfo mi;
+        private Type type;
+        private MethodInfo fromMinMax;
 
         /// <summary>
         /// Create a new NormalizationParametersCreator instance.
         /// </summary>
-        /// <param name="t">The type of INormalizationParameter to create.</param>
-        public NormalizationParametersCreator(Type t)
+        /// <param name="type">The type of INormalizationParameter to create.</param>
+        public NormalizationParametersCreator(Type type)
         {
             // Rejects unrelated types at construction, not on each Create.
-            if (!typeof(INormalizationParameters).IsAssignableFrom(t))
+            if (!typeof(INormalizationParameters).IsAssignableFrom(type))
             {
-                throw new ArgumentException("Cannot cast type " + t.FullName + " to a NormalizationParameter");
+                throw new ArgumentException("Cannot cast type " + type.FullName + " to a NormalizationParameter");
             }
-            this.t = t;
+            this.type = type;
             // Only a public static FromMinMax is accepted. Its parameters must match (double,
             // double, int), or Invoke fails later in Create.
-            mi = t.GetMethod("FromMinMax", BindingFlags.Static | BindingFlags.Public);
-            if (mi == null)
+            fromMinMax = type.GetMethod("FromMinMax", BindingFlags.Static | BindingFlags.Public);
+            if (fromMinMax == null)
             {
-                throw new ArgumentException("The type " + t.FullName + " does not have a FromMinMax() method");
+                throw new ArgumentException("The type " + type.FullName + " does not have a FromMinMax() method");
             }
         }
 
@@ -39,7 +39,7 @@ namespace CoefficientViewer
         {
             // Static method, so the target is null. Exceptions from FromMinMax arrive wrapped in
             // TargetInvocationException.
-            return (INormalizationParameters)mi.Invoke(null, new object[] { min, max, pixels });
+            return (INormalizationParameters)fromMinMax.Invoke(null, new object[] { min, max, pixels });
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace CoefficientViewer
         public override string ToString()
         {
             // Short type name only, for display in selection lists.
-            return t.Name;
+            return type.Name;
         }
     }
 }

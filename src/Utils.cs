@@ -18,14 +18,14 @@ namespace CoefficientViewer
             if(compare.PixelHeight != original.PixelHeight || compare.PixelWidth != original.PixelWidth)
                 throw new ArgumentException("The selected image has different dimensions than the current one.", "Load image");
 
-            FormatConvertedBitmap me = new FormatConvertedBitmap(original, System.Windows.Media.PixelFormats.Rgb24, null, 1.0);
-            FormatConvertedBitmap other = new FormatConvertedBitmap(compare, System.Windows.Media.PixelFormats.Rgb24, null, 1.0);
+            FormatConvertedBitmap originalRgb = new FormatConvertedBitmap(original, System.Windows.Media.PixelFormats.Rgb24, null, 1.0);
+            FormatConvertedBitmap compareRgb = new FormatConvertedBitmap(compare, System.Windows.Media.PixelFormats.Rgb24, null, 1.0);
 
-            var thispixels = new byte[original.PixelWidth * original.PixelHeight * 3];
-            var otherpixels = new byte[compare.PixelWidth * compare.PixelHeight * 3];
+            var originalPixels = new byte[original.PixelWidth * original.PixelHeight * 3];
+            var comparePixels = new byte[compare.PixelWidth * compare.PixelHeight * 3];
 
-            me.CopyPixels(thispixels, original.PixelWidth * 3, 0);
-            other.CopyPixels(otherpixels, other.PixelWidth * 3, 0);
+            originalRgb.CopyPixels(originalPixels, original.PixelWidth * 3, 0);
+            compareRgb.CopyPixels(comparePixels, compareRgb.PixelWidth * 3, 0);
 
             absoluteDifference = 0;
             mse = 0;
@@ -38,7 +38,7 @@ namespace CoefficientViewer
                         // Row-major layout with no row padding, since the stride passed to
                         // CopyPixels is exactly width*3.
                         int idx = x * 3 + y * 3 * compare.PixelWidth + comp;
-                        int diff = otherpixels[idx] - thispixels[idx];
+                        int diff = comparePixels[idx] - originalPixels[idx];
 
                         absoluteDifference += Math.Abs(diff);
                         mse += diff*diff;
